@@ -32,6 +32,11 @@ namespace fendaLin.Applications.SigningCore
         public const int NOT_ENOUGH_SPACE = -2146232800;
 
         /// <summary>
+        /// Timestamp server used by AddLTV, and by Sign unless the chain names its own.
+        /// </summary>
+        public static string TSA_URL = "http://ts.cartaodecidadao.pt/tsa/server";
+
+        /// <summary>
         /// Static, so the digest learned for a certificate lasts across Sign calls in the process.
         /// </summary>
         private static CertificateInfoRetry m_certificateInfoRetry = new CertificateInfoRetry();
@@ -290,7 +295,7 @@ namespace fendaLin.Applications.SigningCore
             String strTSAURL = string.Empty;
             string strOCSPURL = string.Empty;
 
-            strTSAURL = "http://ts.cartaodecidadao.pt/tsa/server";
+            strTSAURL = TSA_URL;
             for (int i = 0; i < chain.Length; i++)
             {
                 Org.BouncyCastle.X509.X509Certificate c = chain[i];
@@ -611,7 +616,7 @@ namespace fendaLin.Applications.SigningCore
            
 
             OcspClientBouncyCastle ocspClient3 = new OcspClientBouncyCastle();
-            ITSAClient tsaClient2 = new TSAClientBouncyCastle("http://ts.cartaodecidadao.pt/tsa/server");
+            ITSAClient tsaClient2 = new TSAClientBouncyCastle(TSA_URL);
             ICrlClient crlClient3 = new CrlClientOnline();
 
             try
