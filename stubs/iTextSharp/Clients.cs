@@ -84,8 +84,8 @@ namespace iTextSharp.text.pdf.security
     }
 
     /// <summary>
-    /// An RFC 3161 client over HTTP. It digests with SHA-1, the imprint that LGPLv2.Core takes of a
-    /// signature value.
+    /// An RFC 3161 client over HTTP. It digests with SHA-1, the only imprint that LGPLv2.Core
+    /// checks a signature's timestamp with.
     /// </summary>
     public class TSAClientBouncyCastle : ITSAClient
     {
