@@ -17,6 +17,7 @@ namespace Tests
         public void HasSignatureTellsSignedFromUnsigned()
         {
             Assert.False(Utils.HasSignature(PkiFixture.Data("plain.pdf")));
+            Assert.False(Utils.HasSignature(PkiFixture.Data("unparsable-signature.pdf")));
             Assert.True(Utils.HasSignature(fixture.SignWithBouncyCastle(PkiFixture.Data("plain.pdf"), fixture.Output("has.pdf"))));
         }
 
