@@ -15,6 +15,7 @@ using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Ocsp;
 using Org.BouncyCastle.Pkcs;
@@ -38,7 +39,7 @@ namespace Pki
 
         private readonly AsymmetricCipherKeyPair caKey = NewKey();
         private readonly AsymmetricCipherKeyPair tsaKey = NewKey();
-        private readonly AsymmetricCipherKeyPair signerKey = NewKey();
+        private readonly AsymmetricCipherKeyPair signerKey = NewStoreKey();
         private readonly HttpListener listener = new HttpListener();
         private long serial = 3;
 
@@ -199,6 +200,21 @@ namespace Pki
         private GeneralName Uri(string service)
         {
             return new GeneralName(GeneralName.UniformResourceIdentifier, BaseUrl + service);
+        }
+
+        /// <summary>
+        /// A key that Mono's store gives back: Mono pads the CRT values to half the modulus and the
+        /// private exponent to its whole length, then refuses a value that starts with a zero byte.
+        /// </summary>
+        private static AsymmetricCipherKeyPair NewStoreKey()
+        {
+            while (true)
+            {
+                AsymmetricCipherKeyPair pair = NewKey();
+                RsaPrivateCrtKeyParameters key = (RsaPrivateCrtKeyParameters)pair.Private;
+                if (key.DP.BitLength > 1016 && key.DQ.BitLength > 1016 && key.QInv.BitLength > 1016 && key.Exponent.BitLength > 2040)
+                    return pair;
+            }
         }
 
         private static AsymmetricCipherKeyPair NewKey()
