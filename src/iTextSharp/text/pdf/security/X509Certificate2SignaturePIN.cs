@@ -42,6 +42,8 @@ namespace iTextSharp.text.pdf.security {
             }
             else if (certificate.PrivateKey is DSACryptoServiceProvider) {
                 encryptionAlgorithm = "DSA";
+                // The DSA provider signs with SHA-1 only, so that is the digest reported for it.
+                this.hashAlgorithm = DigestAlgorithms.GetDigest(DigestAlgorithms.GetAllowedDigests("SHA-1"));
             }
             else
                 throw new ArgumentException("Unknown encryption algorithm " + certificate.PrivateKey);
@@ -51,50 +53,53 @@ namespace iTextSharp.text.pdf.security {
         #region IExternalSignature Members
         public virtual byte[] Sign(byte[] message) {
             if (certificate.PrivateKey is RSACryptoServiceProvider) {
-                using (var rsa = (RSACryptoServiceProvider) certificate.PrivateKey) {
-                    // The new provider targets the same provider type, provider name and container
-                    // as the certificate's key, so it opens that existing key with the PIN
-                    // attached.
-                    var parms = new CspParameters(rsa.CspKeyContainerInfo.ProviderType,
-                                                  rsa.CspKeyContainerInfo.ProviderName,
-                                                  rsa.CspKeyContainerInfo.KeyContainerName);
-                    parms.CryptoKeySecurity = new CryptoKeySecurity();
-                    // This keeps the key slot the certificate uses, since one container can hold
-                    // both a signature key and an exchange key.
-                    parms.KeyNumber = (int) (rsa.CspKeyContainerInfo.KeyNumber == KeyNumber.Signature
-                                                 ? KeyNumber.Signature
-                                                 : KeyNumber.Exchange);
-                    // UseExistingKey makes construction fail, instead of generating a fresh key,
-                    // when the container cannot be found.
-                    parms.Flags = CspProviderFlags.UseExistingKey;
-                    if (keyPassword.Length == 0)
-                        parms.KeyPassword = null;
-                    else
-                        parms.KeyPassword = keyPassword;
-                    // canAddKey becomes true only once the PIN-bearing provider has opened, which
-                    // separates a failure while opening from a failure while signing.
-                    var canAddKey = false;
-                    try {
-                        using (
-                            var mycsp = new RSACryptoServiceProvider(parms)
-                                ) {
-                            canAddKey = true;
-                            return mycsp.SignData(message, hashAlgorithm);
-                        }
+                // The certificate keeps this key object for later calls, so it is not disposed here.
+                var rsa = (RSACryptoServiceProvider) certificate.PrivateKey;
+                // The new provider targets the same provider type, provider name and container
+                // as the certificate's key, so it opens that existing key with the PIN
+                // attached.
+                var parms = new CspParameters(rsa.CspKeyContainerInfo.ProviderType,
+                                              rsa.CspKeyContainerInfo.ProviderName,
+                                              rsa.CspKeyContainerInfo.KeyContainerName);
+                parms.CryptoKeySecurity = new CryptoKeySecurity();
+                // This keeps the key slot the certificate uses, since one container can hold
+                // both a signature key and an exchange key.
+                parms.KeyNumber = (int) (rsa.CspKeyContainerInfo.KeyNumber == KeyNumber.Signature
+                                             ? KeyNumber.Signature
+                                             : KeyNumber.Exchange);
+                // UseExistingKey makes construction fail, instead of generating a fresh key,
+                // when the container cannot be found.
+                parms.Flags = CspProviderFlags.UseExistingKey;
+                if (keyPassword.Length == 0)
+                    parms.KeyPassword = null;
+                else
+                    parms.KeyPassword = keyPassword;
+                // canAddKey becomes true only once the PIN-bearing provider has opened, which
+                // separates a failure while opening from a failure while signing.
+                var canAddKey = false;
+                try {
+                    using (
+                        var mycsp = new RSACryptoServiceProvider(parms)
+                            ) {
+                        canAddKey = true;
+                        return mycsp.SignData(message, hashAlgorithm);
                     }
-                    catch (CryptographicException e) {
-                        // Only a failure while opening with this exact error code retries with the
-                        // certificate's own key object, without the PIN; every other failure is
-                        // rethrown.
-                        if (!canAddKey && Utils.GetErrorCode(e) == -2146893814)
-                            return rsa.SignData(message, hashAlgorithm);
-                        throw e;
-                    }
+                }
+                catch (CryptographicException e) {
+                    // Only a failure while opening with this exact error code retries with the
+                    // certificate's own key object, without the PIN; every other failure is
+                    // rethrown.
+                    if (!canAddKey && Utils.GetErrorCode(e) == -2146893814)
+                        return rsa.SignData(message, hashAlgorithm);
+                    throw e;
                 }
             }
             // This is reached only for DSA, because the constructor rejected other key types and
             // the RSA branch always returns or throws.
-            using (var dsa = (DSACryptoServiceProvider) certificate.PrivateKey) {
+            // Its key object is not disposed either; the block keeps its names apart from the RSA
+            // branch's.
+            {
+                var dsa = (DSACryptoServiceProvider) certificate.PrivateKey;
                 var parms = new CspParameters(dsa.CspKeyContainerInfo.ProviderType,
                                               dsa.CspKeyContainerInfo.ProviderName,
                                               dsa.CspKeyContainerInfo.KeyContainerName);
