@@ -442,7 +442,10 @@ namespace fendaLin.Applications.SigningCore
                     {
                         
                             nEstimatedSize += 32768;
-                            ResetCertificate(ref cert);
+                            if (bCanResetCert)
+                            {
+                                ResetCertificate(ref cert);
+                            }
                             retryNotEnoughtSpace = true;
                             if (nEstimatedSize > 150000)
                             {
@@ -600,7 +603,7 @@ namespace fendaLin.Applications.SigningCore
             }
 	        catch (Exception)
 	        {
-
+                readerCheckSignature.Close();
 	        }
 
             return sPDFA;
@@ -612,6 +615,7 @@ namespace fendaLin.Applications.SigningCore
 
 
             FileStream fs = null;
+            PdfReader document = null;
 
            
 
@@ -625,7 +629,7 @@ namespace fendaLin.Applications.SigningCore
 
 
 
-                PdfReader document = new PdfReader(strFileNameOriginal);
+                document = new PdfReader(strFileNameOriginal);
                 fs = new FileStream(strFileNameResult, FileMode.Create, FileAccess.ReadWrite);
                 // Opens in append mode so the LTV data and document timestamp are added after
                 // existing signatures without changing them.
@@ -689,6 +693,11 @@ namespace fendaLin.Applications.SigningCore
                 if (System.IO.File.Exists(strFileNameResult))
                 {
                     System.IO.File.Delete(strFileNameResult);
+                }
+
+                if (document != null)
+                {
+                    document.Close();
                 }
 
                 strErrorMessage = ex.Message;
