@@ -10,7 +10,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Nist;
-using Org.BouncyCastle.Asn1.Ocsp;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
@@ -159,8 +158,7 @@ namespace Pki
             foreach (Req r in request.GetRequestList())
                 basic.AddResponse(r.GetCertID(), CertificateStatus.Good);
             BasicOcspResp signed = basic.Generate(new Asn1SignatureFactory("SHA256WITHRSA", caKey.Private), new[] { Ca }, DateTime.UtcNow);
-            ResponseBytes responseBytes = new ResponseBytes(OcspObjectIdentifiers.PkixOcspBasic, new DerOctetString(signed.GetEncoded()));
-            return new OcspResponse(new OcspResponseStatus(OcspResponseStatus.Successful), responseBytes).GetEncoded();
+            return new OCSPRespGenerator().Generate(OCSPRespGenerator.Successful, signed).GetEncoded();
         }
 
         private byte[] Crl()

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Ocsp;
 using Org.BouncyCastle.Asn1.Oiw;
 using Org.BouncyCastle.Asn1.X509;
@@ -78,8 +77,7 @@ namespace iTextSharp.text.pdf.security
         /// </summary>
         internal static byte[] Response(byte[] basicResponse)
         {
-            ResponseBytes responseBytes = new ResponseBytes(OcspObjectIdentifiers.PkixOcspBasic, new DerOctetString(basicResponse));
-            return new OcspResponse(new OcspResponseStatus(OcspResponseStatus.Successful), responseBytes).GetEncoded();
+            return new OCSPRespGenerator().Generate(OCSPRespGenerator.Successful, new BasicOcspResp(BasicOcspResponse.GetInstance(basicResponse))).GetEncoded();
         }
     }
 
