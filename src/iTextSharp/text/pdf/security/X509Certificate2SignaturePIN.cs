@@ -89,7 +89,7 @@ namespace iTextSharp.text.pdf.security {
                     // Only a failure while opening with this exact error code retries with the
                     // certificate's own key object, without the PIN; every other failure is
                     // rethrown.
-                    if (!canAddKey && Utils.GetErrorCode(e) == -2146893814)
+                    if (!canAddKey && Utils.GetErrorCode(e) == Utils.NTE_BAD_TYPE)
                         return rsa.SignData(message, hashAlgorithm);
                     throw e;
                 }
