@@ -53,7 +53,7 @@ namespace fendaLin.Applications.SigningCore
             List<string> names = af.GetSignatureNames();
             for (int k = 0; k < names.Count; ++k)
             {
-                string name = (string)names[k];
+                string name = names[k];
                 bool full = af.SignatureCoversWholeDocument(name);
                 string revision = af.GetRevision(name) + " of " + af.TotalRevisions;
                 PdfPKCS7 pk = null;
@@ -369,8 +369,6 @@ namespace fendaLin.Applications.SigningCore
                     {
                         isRetryBecauseIsFristTime = true;
                     }
-                    Org.BouncyCastle.X509.X509CertificateParser cp = new Org.BouncyCastle.X509.X509CertificateParser();
-
                     reader = new PdfReader(strFileNameOriginal);
                     // Result file is recreated each attempt, so a failed attempt leaves no partial
                     // output once the catch deletes it.
@@ -397,7 +395,7 @@ namespace fendaLin.Applications.SigningCore
                         {
                            
                             sap.Layer2Text = string.Format("Assinado por {0}\nData: {1}", cert.GetNameInfo(X509NameType.SimpleName, false), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-                            sap.SetVisibleSignature((string)names[0]);
+                            sap.SetVisibleSignature(names[0]);
                         }
                         
                     }
@@ -646,7 +644,7 @@ namespace fendaLin.Applications.SigningCore
                     // for its signing certificate.
                     string name = names[names.Count - 1];
                     PdfPKCS7 pkcs7 = af.VerifySignature(name);
-                    if ((bool)pkcs7.IsTsp)
+                    if (pkcs7.IsTsp)
                     {
                         v.AddVerification(name, ocspClient3, crlClient3, LtvVerification.CertificateOption.SIGNING_CERTIFICATE, LtvVerification.Level.OCSP_CRL, LtvVerification.CertificateInclusion.NO);
                         addedVerificationTst = true;
@@ -662,7 +660,7 @@ namespace fendaLin.Applications.SigningCore
                 {
                     for (int k = 0; k < names.Count; ++k)
                     {
-                        string name = (string)names[k];
+                        string name = names[k];
                         v.AddVerification(name, ocspClient3, crlClient3, LtvVerification.CertificateOption.WHOLE_CHAIN, LtvVerification.Level.OCSP_CRL, LtvVerification.CertificateInclusion.NO);
                     
                     }
@@ -769,11 +767,7 @@ namespace fendaLin.Applications.SigningCore
             if (bRetry)
                 nRetries++;
 
-            var info = new X509Certificate2SignaturePIN(cert, strDigestAlgorithmTry, ssPIN);
-
-                   
-
-            return info;
+            return new X509Certificate2SignaturePIN(cert, strDigestAlgorithmTry, ssPIN);
         }
 
             /// <summary>

@@ -75,8 +75,6 @@ namespace iTextSharp.text.pdf.security
             // before signing.
             parser.ReadCertificate(this.certificate.GetRawCertData());
 
-            System.Security.Cryptography.RSACryptoServiceProvider rsa = new System.Security.Cryptography.RSACryptoServiceProvider();
-
             // A DSA key passes the constructor but ends in the exception below, since only RSA is
             // handled here.
             if (certificate.HasPrivateKey && certificate.PrivateKey is RSA)
@@ -96,10 +94,7 @@ namespace iTextSharp.text.pdf.security
             ISigner signer = SignerUtilities.GetSigner(hashAlgorithm + "withRSA");
             signer.Init(true, PrivKey);
             signer.BlockUpdate(message, 0, message.Length);
-            byte[] signature = signer.GenerateSignature();
-
-
-	        return signature;
+            return signer.GenerateSignature();
 	    }
 
 	    public virtual string GetHashAlgorithm()
