@@ -351,10 +351,10 @@ namespace fendaLin.Applications.SigningCore
             FileStream fs = null;
             PdfStamper stp = null;
             PdfSignatureAppearance sap = null;
-            // isFristTime marks an attempt with the retry digest, and isRetryBecauseIsFristTime
-            // stops a second failure there from looping forever.
-            bool isFristTime = bUseSHA1;
-            bool isRetryBecauseIsFristTime = false;
+            // retryDifferentAlgorithm marks an attempt with the retry digest, and
+            // triedDifferentAlgorithm stops a second failure there from looping forever.
+            bool retryDifferentAlgorithm = bUseSHA1;
+            bool triedDifferentAlgorithm = false;
             List<iTextSharp.text.pdf.security.CrlClientOnline> crlList = new List<iTextSharp.text.pdf.security.CrlClientOnline>();
             bool retryNotEnoughtSpace = false;
             // crlList is always empty, so the estimate holds only the base and the OCSP and TSA
@@ -365,9 +365,9 @@ namespace fendaLin.Applications.SigningCore
 
                 try
                 {
-                    if (isFristTime)
+                    if (retryDifferentAlgorithm)
                     {
-                        isRetryBecauseIsFristTime = true;
+                        triedDifferentAlgorithm = true;
                     }
                     reader = new PdfReader(strFileNameOriginal);
                     // Result file is recreated each attempt, so a failed attempt leaves no partial
@@ -402,7 +402,7 @@ namespace fendaLin.Applications.SigningCore
 
                     // Chooses the digest from what worked before for this certificate, or SHA-1
                     // when retrying and SHA-256 otherwise.
-                    IExternalSignature pks = m_certificateInfoRetry.GetExternalSignature(cert, ssPIN, isFristTime);
+                    IExternalSignature pks = m_certificateInfoRetry.GetExternalSignature(cert, ssPIN, retryDifferentAlgorithm);
 
                     iTextSharp.text.pdf.security.MakeSignature.SignDetached(sap, pks, chain, crlList.ToArray(), ocspClient, tsaClient, nEstimatedSize, iTextSharp.text.pdf.security.CryptoStandard.CMS);
 
@@ -412,8 +412,8 @@ namespace fendaLin.Applications.SigningCore
                     
 
                     // Records the digest that succeeded, then clears both flags so the loop ends.
-                    m_certificateInfoRetry.Successfull(isFristTime);
-                    isFristTime = false;
+                    m_certificateInfoRetry.Successfull(retryDifferentAlgorithm);
+                    retryDifferentAlgorithm = false;
                     retryNotEnoughtSpace = false;
                 }
                 catch (Exception ex)
@@ -464,14 +464,14 @@ namespace fendaLin.Applications.SigningCore
                         // on the retry digest sets the flag false and ends.
                         if (GetErrorCode(ex) == Utils.NTE_BAD_UID || GetErrorCode(ex) == Utils.NTE_BAD_ALGID)
                         {
-                            if (!isFristTime)
-                                isFristTime = true;
+                            if (!retryDifferentAlgorithm)
+                                retryDifferentAlgorithm = true;
                             else
-                                isFristTime = false;
+                                retryDifferentAlgorithm = false;
                         }
                     }
 
-                    if (!isFristTime)
+                    if (!retryDifferentAlgorithm)
                     {
                         
                         strErrorMessage += ex.Message;
@@ -481,7 +481,7 @@ namespace fendaLin.Applications.SigningCore
                     {
                         // Without auto-retry the caller is told through bUseSHA1 to try again with
                         // the other digest.
-                        if (isFristTime && !bAutoRetryDiferentAlgorithm)
+                        if (retryDifferentAlgorithm && !bAutoRetryDiferentAlgorithm)
                         {
                             if (!bUseSHA1)
                                 bUseSHA1 = true;
@@ -498,7 +498,7 @@ namespace fendaLin.Applications.SigningCore
                                 ResetCertificate(ref cert);
                             }
 
-                            if (isRetryBecauseIsFristTime)
+                            if (triedDifferentAlgorithm)
                             {
                                 strErrorMessage += ex.Message;
                                 return false;
@@ -512,7 +512,7 @@ namespace fendaLin.Applications.SigningCore
 
 
 
-            } while (isFristTime || retryNotEnoughtSpace);
+            } while (retryDifferentAlgorithm || retryNotEnoughtSpace);
 
             return true;
 
@@ -525,13 +525,13 @@ namespace fendaLin.Applications.SigningCore
         /// </summary>
         public static string ReadConformancePDFA(string strFileName)
         {
-            PdfReader readerCheckSignature = new PdfReader(strFileName);
+            PdfReader reader = new PdfReader(strFileName);
             string sPDFA = string.Empty;
             try
             {
                 // Metadata is null for a file without XMP; the throw is caught and an empty string
                 // is returned.
-                string sMetadata = System.Text.Encoding.ASCII.GetString(readerCheckSignature.Metadata);
+                string sMetadata = System.Text.Encoding.ASCII.GetString(reader.Metadata);
                 XmlDocument xmlDoc = new XmlDocument();
                 // No resolver, so external entities in the metadata are never fetched.
                 xmlDoc.XmlResolver = null;
@@ -554,7 +554,7 @@ namespace fendaLin.Applications.SigningCore
 
                 if(valuePDAFIdentificationSchemaNode == null)
                 {
-                    readerCheckSignature.Close();
+                    reader.Close();
                     return sPDFA;
                 }
 
@@ -589,7 +589,7 @@ namespace fendaLin.Applications.SigningCore
 
                 if(szPart == null || szConformance == null)
                 {
-                    readerCheckSignature.Close();
+                    reader.Close();
                     return sPDFA;
                 }
 
@@ -597,11 +597,11 @@ namespace fendaLin.Applications.SigningCore
                 sPDFA = string.Format("PDF/A-{0}{1}", szPart, szConformance);
                 
 
-                readerCheckSignature.Close();
+                reader.Close();
             }
 	        catch (Exception)
 	        {
-                readerCheckSignature.Close();
+                reader.Close();
 	        }
 
             return sPDFA;
@@ -617,9 +617,9 @@ namespace fendaLin.Applications.SigningCore
 
            
 
-            OcspClientBouncyCastle ocspClient3 = new OcspClientBouncyCastle();
-            ITSAClient tsaClient2 = new TSAClientBouncyCastle(TSA_URL);
-            ICrlClient crlClient3 = new CrlClientOnline();
+            OcspClientBouncyCastle ocspClient = new OcspClientBouncyCastle();
+            ITSAClient tsaClient = new TSAClientBouncyCastle(TSA_URL);
+            ICrlClient crlClient = new CrlClientOnline();
 
             try
             {
@@ -646,7 +646,7 @@ namespace fendaLin.Applications.SigningCore
                     PdfPKCS7 pkcs7 = af.VerifySignature(name);
                     if (pkcs7.IsTsp)
                     {
-                        v.AddVerification(name, ocspClient3, crlClient3, LtvVerification.CertificateOption.SIGNING_CERTIFICATE, LtvVerification.Level.OCSP_CRL, LtvVerification.CertificateInclusion.NO);
+                        v.AddVerification(name, ocspClient, crlClient, LtvVerification.CertificateOption.SIGNING_CERTIFICATE, LtvVerification.Level.OCSP_CRL, LtvVerification.CertificateInclusion.NO);
                         addedVerificationTst = true;
                     }
                   
@@ -661,7 +661,7 @@ namespace fendaLin.Applications.SigningCore
                     for (int k = 0; k < names.Count; ++k)
                     {
                         string name = names[k];
-                        v.AddVerification(name, ocspClient3, crlClient3, LtvVerification.CertificateOption.WHOLE_CHAIN, LtvVerification.Level.OCSP_CRL, LtvVerification.CertificateInclusion.NO);
+                        v.AddVerification(name, ocspClient, crlClient, LtvVerification.CertificateOption.WHOLE_CHAIN, LtvVerification.Level.OCSP_CRL, LtvVerification.CertificateInclusion.NO);
                     
                     }
                 }
@@ -673,7 +673,7 @@ namespace fendaLin.Applications.SigningCore
 
                 // The document timestamp closes the stamper and output, so only the reader is
                 // closed after.
-                LtvTimestamp.Timestamp(sap, tsaClient2, null);
+                LtvTimestamp.Timestamp(sap, tsaClient, null);
 
                 document.Close();
                 return true;
